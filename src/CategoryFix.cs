@@ -29,11 +29,11 @@ namespace MenuPresets
 
             try
             {
-                var onSearch = AccessTools.Method(
+                var lazyPrefix = AccessTools.Method(
                     AccessTools.TypeByName("Overdrive.LazyCardMenus"), "Prefix");
-                if (onSearch != null)
+                if (lazyPrefix != null)
                 {
-                    harmony.Patch(onSearch, prefix: new HarmonyMethod(
+                    harmony.Patch(lazyPrefix, prefix: new HarmonyMethod(
                         typeof(CategoryFix), nameof(BuildTaggedNow)));
                     log.LogInfo(
                         "Overdrive found: cards with a Toggle Cards sub-category (like RSC's) get "
