@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -172,7 +171,7 @@ namespace MenuPresets
                 // character, only if it is not. The second character is skipped and the rest is a
                 // '|'-separated key list.
                 bool listedMeansOn = data[0] == 'E';
-                var listed = new System.Collections.Generic.HashSet<string>(
+                var listed = new HashSet<string>(
                     data.Substring(2).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(k => k.Replace("%7C", "|")));
                 Func<string, bool> want = key => listed.Contains(key) == listedMeansOn;
